@@ -95,9 +95,13 @@ namespace ExchangeServer
                 {
                     arguments.Add(line.Substring(1));
                 }
+                else if (eq < 0)
+                {
+                    parameters[line] = null;
+                }
                 else
                 {
-                    parameters[eq < 0 ? line : line.Substring(0, eq)] = eq < 0 ? null : line.Substring(eq + 1);
+                    parameters[line.Substring(0, eq)] = line.Substring(eq + 1);
                 }
             }
 
@@ -149,12 +153,12 @@ namespace ExchangeServer
                     names.AddRange(policies);
                     return null;
                 case "get-mailboxdatabase":
-                    string server = Value(p, "Server");
+                    string server = p.GetValueOrDefault("Server");
                     Require(server == null || servers.Any(s => Same(s[0], server)), $"There is no Exchange server '{server}'.");
                     names.AddRange(databases.Where(d => server == null || Same(d[1], server)).Select(d => d[0]));
                     return null;
                 case "get-exchangeserver":
-                    names.AddRange(servers.Where(s => Same(s[1], Value(p, "Domain"))).Select(s => s[0]));
+                    names.AddRange(servers.Where(s => Same(s[1], p.GetValueOrDefault("Domain"))).Select(s => s[0]));
                     return null;
                 case "import-module":
                     Require(arguments.Count == 1 && Same(arguments[0], "activedirectory"), $"There is no module '{string.Join(" ", arguments)}' on this server.");
@@ -173,14 +177,14 @@ namespace ExchangeServer
                 Require(!user.Mail.ContainsKey("Archive"), $"'{user.Name}' has an archive already.");
                 if (p.ContainsKey("Archive"))
                 {
-                    string database = Value(p, "ArchiveDatabase");
+                    string database = p.GetValueOrDefault("ArchiveDatabase");
                     Require(database == null || IsDatabase(database), $"There is no mailbox database '{database}'.");
                     user.Mail["Archive"] = "Local";
                     Keep(user, p, "ArchiveDatabase", "ArchiveName");
                 }
                 else
                 {
-                    Require(!string.IsNullOrEmpty(Value(p, "ArchiveDomain")), "A remote archive needs an -ArchiveDomain.");
+                    Require(!string.IsNullOrEmpty(p.GetValueOrDefault("ArchiveDomain")), "A remote archive needs an -ArchiveDomain.");
                     user.Mail["Archive"] = "Remote";
                     Keep(user, p, "ArchiveDomain");
                 }
@@ -188,10 +192,10 @@ namespace ExchangeServer
             else
             {
                 Require(user.Mail.Count == 0, $"'{user.Name}' has a mailbox already.");
-                string database = Value(p, "Database") ?? databases.FirstOrDefault()?[0];
+                string database = p.GetValueOrDefault("Database") ?? databases.FirstOrDefault()?[0];
                 Require(IsDatabase(database), $"There is no mailbox database '{database}'.");
-                string policy = Value(p, "RetentionPolicy");
-                Require(policy == null || policies.Any(name => Same(name, policy)), $"There is no retention policy '{policy}'.");
+                string policy = p.GetValueOrDefault("RetentionPolicy");
+                RequirePolicy(policy);
                 user.Mail["RecipientType"] = "UserMailbox";
                 user.Mail["Database"] = database;
                 Keep(user, p, "Alias", "RetentionPolicy");
@@ -223,7 +227,7 @@ namespace ExchangeServer
         {
             Entry entry = Find(p, kind);
             Require(entry.Mail.Count == 0, $"'{entry.Name}' is mail-enabled already.");
-            Require(kind != "contact" || !string.IsNullOrEmpty(Value(p, address)), $"A mail contact needs an -{address}.");
+            Require(kind != "contact" || !string.IsNullOrEmpty(p.GetValueOrDefault(address)), $"A mail contact needs an -{address}.");
             entry.Mail["RecipientType"] = recipientType;
             Keep(entry, p, "Alias", "DisplayName", address);
             names.Add(entry.Name);
@@ -243,7 +247,7 @@ namespace ExchangeServer
             bool? hidden = Flag(p, "HiddenFromAddressListsEnabled");
             if (p.TryGetValue("RetentionPolicy", out string policy))
             {
-                Require(policy == null || policies.Any(name => Same(name, policy)), $"There is no retention policy '{policy}'.");
+                RequirePolicy(policy);
                 user.Mail.Remove("RetentionPolicy");
                 Keep(user, p, "RetentionPolicy");
             }
@@ -256,7 +260,7 @@ namespace ExchangeServer
 
         private Entry Find(Dictionary<string, string> p, string kind)
         {
-            string dn = Value(p, "Identity");
+            string dn = p.GetValueOrDefault("Identity");
             Require(dn != null && objects.ContainsKey(dn), $"The object '{dn}' is not in the directory.");
             Entry entry = objects[dn];
             Require(kind == null || entry.Kind == kind, $"'{entry.Name}' is a {entry.Kind}, not a {kind}.");
@@ -271,6 +275,9 @@ namespace ExchangeServer
 
         private bool IsDatabase(string name) => databases.Any(d => Same(d[0], name));
 
+        private void RequirePolicy(string policy) =>
+            Require(policy == null || policies.Any(name => Same(name, policy)), $"There is no retention policy '{policy}'.");
+
         private static bool? Flag(Dictionary<string, string> p, string name)
         {
             if (!p.TryGetValue(name, out string value))
@@ -283,13 +290,11 @@ namespace ExchangeServer
 
         private static void Keep(Entry entry, Dictionary<string, string> p, params string[] names)
         {
-            foreach (string name in names.Where(name => Value(p, name) != null))
+            foreach (string name in names.Where(name => p.GetValueOrDefault(name) != null))
             {
                 entry.Mail[name] = p[name];
             }
         }
-
-        private static string Value(Dictionary<string, string> p, string name) => p.GetValueOrDefault(name);
 
         private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
