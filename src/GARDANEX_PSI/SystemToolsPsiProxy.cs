@@ -63,6 +63,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -128,6 +130,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -206,6 +210,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -269,6 +275,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -324,6 +332,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -382,6 +392,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -447,6 +459,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -502,6 +516,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -546,6 +562,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -604,6 +622,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 error = errMsg;
             }
         }
@@ -666,6 +686,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 policies = values;
                 error = errMsg;
             }
@@ -733,6 +755,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 databases = values;
                 error = errMsg;
             }
@@ -796,6 +820,8 @@ namespace SystemTools_PSI
             }
             finally
             {
+                ps?.Dispose();
+                rs?.Dispose();
                 servers = values;
                 error = errMsg;
             }
