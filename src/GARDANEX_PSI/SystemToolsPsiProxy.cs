@@ -659,17 +659,17 @@ namespace SystemTools_PSI
                 }
 
                 values = new string[1];
-                foreach (PSObject mbox in PSOutput)
+                foreach (PSObject policy in PSOutput)
                 {
                     if (values[0] == null || values[0].Length == 0)
                     {
-                        values[0] = mbox.Members["Name"].Value as string;
+                        values[0] = policy.Members["Name"].Value as string;
                     }
                     else
                     {
                         string[] tmpvalues = new string[values.Length + 1];
                         values.CopyTo(tmpvalues, 0);
-                        tmpvalues[values.Length] = mbox.Members["Name"].Value as string;
+                        tmpvalues[values.Length] = policy.Members["Name"].Value as string;
                         values = tmpvalues;
                     }
                 }
@@ -728,17 +728,17 @@ namespace SystemTools_PSI
                 }
 
                 values = new string[1];
-                foreach (PSObject mbox in PSOutput)
+                foreach (PSObject database in PSOutput)
                 {
                     if (values[0] == null || values[0].Length == 0)
                     {
-                        values[0] = mbox.Members["Name"].Value as string;
+                        values[0] = database.Members["Name"].Value as string;
                     }
                     else
                     {
                         string[] tmpvalues = new string[values.Length + 1];
                         values.CopyTo(tmpvalues, 0);
-                        tmpvalues[values.Length] = mbox.Members["Name"].Value as string;
+                        tmpvalues[values.Length] = database.Members["Name"].Value as string;
                         values = tmpvalues;
                     }
                 }
@@ -793,17 +793,17 @@ namespace SystemTools_PSI
                 }
 
                 values = new string[1];
-                foreach (PSObject mbox in PSOutput)
+                foreach (PSObject server in PSOutput)
                 {
                     if (values[0] == null || values[0].Length == 0)
                     {
-                        values[0] = mbox.Members["Name"].Value as string;
+                        values[0] = server.Members["Name"].Value as string;
                     }
                     else
                     {
                         string[] tmpvalues = new string[values.Length + 1];
                         values.CopyTo(tmpvalues, 0);
-                        tmpvalues[values.Length] = mbox.Members["Name"].Value as string;
+                        tmpvalues[values.Length] = server.Members["Name"].Value as string;
                         values = tmpvalues;
                     }
                 }
